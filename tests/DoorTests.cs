@@ -132,15 +132,16 @@ namespace Doors.Tests
         public void Two_factor_login_is_turned_on_then_off()
         {
             string folder = SettingsFolder();
+            string drop = Bbs.DropFile(folder, "Sam");
 
-            string screen = Bbs.Run("VelneFenSettings", folder, null, Bbs.DropFile(folder, "Sam"), "/Z2fa");
+            string screen = Bbs.Run("VelneFenSettings", folder, null, drop, "/Z2fa");
             string ini = File.ReadAllText(Path.Combine(folder, Ini));
             string code = Regex.Match(screen, "2FA Key: ([A-Z2-7]{16})\u001B").Groups[1].Value;
             Assert.Equal(16, code.Length);
             Assert.Matches(@"TwoFactorAuth\s*=\s*True", ini);
             Assert.Matches(@"TwoFactorAuthCode\s*=\s*" + code, ini);
 
-            Bbs.Run("VelneFenSettings", folder, null, Bbs.DropFile(folder, "Sam"), "/Z2fa");
+            Bbs.Run("VelneFenSettings", folder, null, drop, "/Z2fa");
             ini = File.ReadAllText(Path.Combine(folder, Ini));
             Assert.Matches(@"TwoFactorAuth\s*=\s*False", ini);
             Assert.Contains(code, ini);
@@ -152,15 +153,16 @@ namespace Doors.Tests
             string folder = SettingsFolder();
             string script = Path.Combine(folder, @"c:\bbs\settings\winsshd\Ev$l`x.txt");
             string accounts = Path.Combine(folder, "winsshd-accounts.txt");
+            string drop = Bbs.DropFile(folder, "Ev$l`x");
 
-            string screen = Bbs.Run("VelneFenSettings", folder, null, Bbs.DropFile(folder, "Ev$l`x"), "/Zsshd");
+            string screen = Bbs.Run("VelneFenSettings", folder, null, drop, "/Zsshd");
             string pass = Regex.Match(screen, "Your Password: ([A-Za-z0-9]{8})").Groups[1].Value;
             string[] lines = File.ReadAllLines(script);
             Assert.Contains("virtAccount = \"Ev`$l``x\"", lines[1]);
             Assert.Contains("virtPassword.Set(\"" + pass + "\")", lines[2]);
             Assert.Equal("Ev$l`x\t" + pass + "\n", File.ReadAllText(accounts));
 
-            screen = Bbs.Run("VelneFenSettings", folder, null, Bbs.DropFile(folder, "Ev$l`x"), "/Zsshd");
+            screen = Bbs.Run("VelneFenSettings", folder, null, drop, "/Zsshd");
             Assert.Contains("You have disabled your SSH file access.", screen);
             Assert.False(File.Exists(script));
             Assert.Equal("", File.ReadAllText(accounts));

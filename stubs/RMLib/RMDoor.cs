@@ -44,9 +44,10 @@ namespace RandM.RMLib
             if (arg == null)
                 throw new ArgumentException("No drop file: start the door with -D<path to door32.sys>.");
             // door32.sys: one value a line; line 2 is the socket handle, 7 the alias, 11 the node.
-            string[] lines = File.ReadAllLines(arg.Substring(2));
+            string dropFile = arg.Substring(2);
+            string[] lines = File.ReadAllLines(dropFile);
             if (lines.Length < 11)
-                throw new InvalidDataException(arg.Substring(2) + " has " + lines.Length + " lines; door32.sys has 11.");
+                throw new InvalidDataException(dropFile + " has " + lines.Length + " lines; door32.sys has 11.");
             DropInfo.SocketHandle = int.Parse(lines[1]);
             DropInfo.Alias = lines[6];
             DropInfo.Node = int.Parse(lines[10]);
