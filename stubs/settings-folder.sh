@@ -4,7 +4,7 @@
 set -e
 stubs=$(dirname "$0")
 mkdir -p "$1"
-for f in "$stubs"/../002_VelneFenSettings/settings/*.ans "$stubs"/winsshd.bat "$stubs"/rmSSHAccount.exe; do
+for f in "$stubs"/../VelneFen.Settings/settings/*.ans "$stubs"/winsshd.bat "$stubs"/rmSSHAccount.exe; do
     cp "$f" "$1/c:\\bbs\\settings\\$(basename "$f")"
 done
 chmod +x "$1"/*.bat "$1"/*.exe

@@ -134,14 +134,14 @@ namespace Doors.Tests
             string folder = SettingsFolder();
             string drop = Bbs.DropFile(folder, "Sam");
 
-            string screen = Bbs.Run("VelneFenSettings", folder, null, drop, "/Z2fa");
+            string screen = Bbs.Run("VelneFen.Settings", folder, null, drop, "/Z2fa");
             string ini = File.ReadAllText(Path.Combine(folder, Ini));
             string code = Regex.Match(screen, "2FA Key: ([A-Z2-7]{16})\u001B").Groups[1].Value;
             Assert.Equal(16, code.Length);
             Assert.Matches(@"TwoFactorAuth\s*=\s*True", ini);
             Assert.Matches(@"TwoFactorAuthCode\s*=\s*" + code, ini);
 
-            Bbs.Run("VelneFenSettings", folder, null, drop, "/Z2fa");
+            Bbs.Run("VelneFen.Settings", folder, null, drop, "/Z2fa");
             ini = File.ReadAllText(Path.Combine(folder, Ini));
             Assert.Matches(@"TwoFactorAuth\s*=\s*False", ini);
             Assert.Contains(code, ini);
@@ -155,14 +155,14 @@ namespace Doors.Tests
             string accounts = Path.Combine(folder, "winsshd-accounts.txt");
             string drop = Bbs.DropFile(folder, "Ev$l`x");
 
-            string screen = Bbs.Run("VelneFenSettings", folder, null, drop, "/Zsshd");
+            string screen = Bbs.Run("VelneFen.Settings", folder, null, drop, "/Zsshd");
             string pass = Regex.Match(screen, "Your Password: ([A-Za-z0-9]{8})").Groups[1].Value;
             string[] lines = File.ReadAllLines(script);
             Assert.Contains("virtAccount = \"Ev`$l``x\"", lines[1]);
             Assert.Contains("virtPassword.Set(\"" + pass + "\")", lines[2]);
             Assert.Equal("Ev$l`x\t" + pass + "\n", File.ReadAllText(accounts));
 
-            screen = Bbs.Run("VelneFenSettings", folder, null, drop, "/Zsshd");
+            screen = Bbs.Run("VelneFen.Settings", folder, null, drop, "/Zsshd");
             Assert.Contains("You have disabled your SSH file access.", screen);
             Assert.False(File.Exists(script));
             Assert.Equal("", File.ReadAllText(accounts));
@@ -173,7 +173,7 @@ namespace Doors.Tests
         {
             string folder = SettingsFolder();
 
-            Bbs.Run("VelneFenSettings", folder, null, Bbs.DropFile(folder, "a/b"), "/Zsshd");
+            Bbs.Run("VelneFen.Settings", folder, null, Bbs.DropFile(folder, "a/b"), "/Zsshd");
 
             string log = File.ReadAllText(Path.Combine(folder, @"c:\bbs\mystic\logs\settings.txt"));
             Assert.Contains("Line:", log);
@@ -190,7 +190,7 @@ namespace Doors.Tests
             string drop = Bbs.DropFile(folder, "Sam");
             int files = Directory.GetFiles(folder).Length;
 
-            Bbs.Run("VelneFenSettings", folder, null, drop, command);
+            Bbs.Run("VelneFen.Settings", folder, null, drop, command);
 
             Assert.Equal(files, Directory.GetFiles(folder).Length);
         }
