@@ -28,7 +28,7 @@ namespace Aldalix
                 Door.DisplayFile(exePath + "sm_ann.ans", 0 );
                 if (File.Exists(exePath + "whatsnew.json") == true)
                 {
-                    using (StreamReader reader = new StreamReader((exePath + "whatsnew.json")))
+                    using (StreamReader reader = new StreamReader(exePath + "whatsnew.json"))
                     {
                         var jsonfile = reader.ReadToEnd();
                         Release rel = JsonConvert.DeserializeObject<Release>(jsonfile);
